@@ -12,15 +12,16 @@ namespace AutoIP.Tests
     {
         private const string Ndis = "Remote NDIS based Internet Sharing Device";
 
+        private static string AdapterFile(string dir) => Path.Combine(dir, "Win32_NetworkAdapterConfiguration.json");
+
         private static string WriteAdapters(string json)
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(dir, "Win32_NetworkAdapterConfiguration.json"), json);
+            File.WriteAllText(AdapterFile(dir), json);
             return dir;
         }
 
-        private static JsonArray ReadAdapters(string dir) =>
-            JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "Win32_NetworkAdapterConfiguration.json"))).AsArray();
+        private static JsonArray ReadAdapters(string dir) => JsonNode.Parse(File.ReadAllText(AdapterFile(dir))).AsArray();
 
         [Fact]
         public void SetIPAddressFixesOnlyEnabledNdisAdaptersWhoseLastIPv4Differs()
