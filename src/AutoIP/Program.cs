@@ -49,8 +49,8 @@ namespace AutoIP
         /// 子网掩码  
         public static void SetIPAddress(string[] ip, string[] submask)
         {
-            ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection moc = mc.GetInstances();
+            using ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection moc = mc.GetInstances();
             ManagementBaseObject inPar = null;
 
             foreach (ManagementObject mo in moc)
@@ -87,6 +87,7 @@ namespace AutoIP
                         }
                     }
                 }
+                mo.Dispose();
             }
         }
 

@@ -10,7 +10,7 @@ using System.Text.Json.Nodes;
 
 namespace System.Management
 {
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal JsonObject m_properties = new JsonObject();
 
@@ -23,6 +23,11 @@ namespace System.Management
                 var node => (string)node
             };
             set => m_properties[propertyName] = JsonSerializer.SerializeToNode(value);
+        }
+
+        // Plain JSON holds nothing to release; here for callers that dispose, as on WMI.
+        public void Dispose()
+        {
         }
     }
 
@@ -49,14 +54,18 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         internal List<ManagementObject> m_objects = new List<ManagementObject>();
 
         public IEnumerator GetEnumerator() => m_objects.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementClass
+    public class ManagementClass : ManagementBaseObject
     {
         private string m_path;
 
