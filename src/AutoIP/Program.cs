@@ -30,7 +30,7 @@ namespace AutoIP
         /// EnableStatic takes parallel arrays, so ip and submask must keep the same length and
         /// order.
         /// </summary>
-        private static string[] ip = new string[] { "192.168.42.105" };
+        private static string[] ip = new string[] { tc_ip };
 
         private static string[] submask = new string[] { "255.255.255.0" };            
 
